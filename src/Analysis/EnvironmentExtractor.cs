@@ -310,14 +310,16 @@ public static class EnvironmentExtractor
         }
 
         string project = path[..marker];
-        int cacheMarker = project.IndexOf(CollaborationMarker, StringComparison.OrdinalIgnoreCase);
+        // Searched up to and including the marker's leading backslash, which also closes a cache
+        // folder that the marker follows directly.
+        int cacheMarker = path.IndexOf(CollaborationMarker, 0, marker + 1, StringComparison.OrdinalIgnoreCase);
 
         if (cacheMarker >= 0)
         {
             // The name is everything after the collaboration folder up to the ACPlantTools marker,
             // so nested folders stay in the name, e.g.
             // "C:\x\CollaborationCache\Hub\P1\ACPlantTools\a" gives "Hub\P1".
-            string name = project[(cacheMarker + CollaborationMarker.Length)..];
+            string name = project[Math.Min(cacheMarker + CollaborationMarker.Length, project.Length)..];
 
             // A path whose ACPlantTools marker follows the cache folder directly yields an empty
             // name; it is dropped and is not counted as a project folder either.

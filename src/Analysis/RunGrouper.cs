@@ -117,7 +117,8 @@ public static class RunGrouper
     {
         var sessions = clusters.SelectMany(c => c.Sessions).OrderBy(s => s.Start).ToList();
         // A run counts as still active if any session's first file is active. Its End is then
-        // null, because sessions that are still running may have no End.
+        // null, because sessions that are still running may have no End. Otherwise a session
+        // without an end line ends at its LastActivity.
         var anyActive = sessions.Any(s => s.FirstEntry?.File.IsActive ?? false);
 
         return new LogRun
@@ -127,7 +128,7 @@ public static class RunGrouper
             FileKeys = clusters.SelectMany(c => c.FileKeys).Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
             Start = sessions[0].Start,
             LastActivity = sessions.Max(s => s.LastActivity),
-            End = anyActive ? null : sessions.Max(s => s.End!.Value),
+            End = anyActive ? null : sessions.Max(s => s.End ?? s.LastActivity),
             Tools = sessions.Select(s => s.Tool).Distinct().ToList(),
             EntryCount = sessions.Sum(s => s.EntryCount),
             ErrorCount = sessions.Sum(s => s.ErrorCount),

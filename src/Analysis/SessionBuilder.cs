@@ -119,7 +119,7 @@ public static class SessionBuilder
                     // A new generation of the same path is a roll-over; a different path means the
                     // tool moved on to another queued file.
                     boundary = string.Equals(lastFile, e.File.FullPath, StringComparison.OrdinalIgnoreCase)
-                        ? SessionBoundary.RollOver
+                        ? SessionBoundary.FileGeneration
                         : SessionBoundary.Queued;
                 }
                 else if (lastTime.HasValue && e.Timestamp - lastTime.Value > maxGap)

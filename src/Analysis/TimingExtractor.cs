@@ -21,9 +21,10 @@ namespace FenroNor.PlantToolsLogWatcher.Core.Analysis;
 public static class TimingExtractor
 {
     // Tolerates leading whitespace and an optional trailing "... start/end" marker; the detail
-    // part is optional so a bare "STARTED: X" / "ENDED: X" counts too.
+    // part is optional so a bare "STARTED: X" / "ENDED: X" counts too. The marker stays out of
+    // the operation name, so "X ... start" and "X ... end" pair.
     private static readonly Regex TraceRegex = new(
-        @"^\s*(?<kind>STARTED|ENDED):\s*(?<op>[^:]+?)\s*(?::\s*(?<detail>.*?))?\s*$",
+        @"^\s*(?<kind>STARTED|ENDED):\s*(?<op>[^:]+?)(?:\s*\.\.\.\s*(?:start|end))?\s*(?::\s*(?<detail>.*?))?\s*$",
         RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.ExplicitCapture);
 
     /// <summary>Operations of one tool that begin within this gap of the previous one belong to the same run.</summary>

@@ -34,4 +34,7 @@ public enum SessionBoundary
 
     /// <summary>No PlantTools marker — another logger wrote to a *.log we watch.</summary>
     LogFile,
+
+    /// <summary>The tool moved on to another file of its queue.</summary>
+    Queued,
 }

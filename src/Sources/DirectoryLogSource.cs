@@ -58,7 +58,7 @@ public sealed class DirectoryLogSource : ILogSource, IDisposable
                 entries.AddRange(result.Entries);
                 // New-data and unchanged results are not reported; only conditions a reader must
                 // be told about become FileChange entries.
-                if (result.Change is TailChange.Truncated or TailChange.Replaced or TailChange.Error)
+                if (result.Change is TailChange.Truncated or TailChange.Rotated or TailChange.Error)
                 {
                     changes.Add(new FileChange(file.FullPath, result.Change, result.Error));
                 }

@@ -30,12 +30,20 @@ public sealed class LogDirectory
         Path_ = ResolveDirectory(path);
     }
 
-    /// <summary>Full path with any directory junctions resolved (the per-user path is one).</summary>
+    /// <summary>
+    /// Full path with any directory junctions resolved (the per-user path is one); a file's path
+    /// gives its folder.
+    /// </summary>
     public static string ResolveDirectory(string path)
     {
         string full = Path.GetFullPath(path);
         try
         {
+            // A log file's path resolves to the folder that holds it.
+            if (File.Exists(full))
+            {
+                full = Path.GetDirectoryName(full)!;
+            }
             var info = new DirectoryInfo(full);
             // At most eight hops, so a junction cycle cannot loop forever. A missing directory or
             // a plain directory stops at once.
