@@ -14,7 +14,7 @@ public static class EncodingDetector
     /// </summary>
     public static Encoding DetectFile(string path, int maxBytes)
     {
-        var buffer = new byte[Math.Max(maxBytes, 0)];
+        var buffer = new byte[maxBytes];
         var count = 0;
         using (var stream = LogFileAccess.OpenRead(path))
         {
