@@ -137,7 +137,7 @@ public class ReadingTests
         File.WriteAllBytes(utf8, Encoding.UTF8.GetBytes("Größe"));
         var latin1 = folder.File("latin1.txt");
         File.WriteAllBytes(latin1, Encoding.Latin1.GetBytes("Größe"));
-        var empty = folder.Write("empty.txt");
+        var empty = folder.File("empty.txt");
         File.WriteAllBytes(empty, Array.Empty<byte>());
 
         // Three bytes end inside the two-byte "ö".
