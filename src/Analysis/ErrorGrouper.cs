@@ -15,6 +15,8 @@ public static class ErrorGrouper
     // Angle-bracketed content is not part of the message identity: the continuation points there
     // vary per run and usually live on the next line anyway.
     private static readonly Regex AngleContent = new(@"<[^<>]*>", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    /// <summary>A GUID becomes one "#" before the digit pass, so its hex letters cannot tell two runs apart.</summary>
+    private static readonly Regex Guids = new(@"\b[0-9A-Fa-f]{8}(?:-[0-9A-Fa-f]{4}){3}-[0-9A-Fa-f]{12}\b", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     /// <summary>
     /// Runs after the angle-bracket pass, so "&lt;&gt;" markers survive; each digit run becomes one
     /// "#", so "took 1250 ms at 3" and "took 7 ms at 12" share one key.
@@ -32,6 +34,7 @@ public static class ErrorGrouper
         // Nested brackets collapse from the inside out only once: "<a<b>>" becomes "<a<>>", not
         // "<>".
         var normalized = AngleContent.Replace(message, "<>");
+        normalized = Guids.Replace(normalized, "#");
         normalized = Digits.Replace(normalized, "#");
         return normalized.Trim();
     }

@@ -143,6 +143,7 @@ public class AnalysisTests
     public void NormalizeMessageAndExtractExceptionType_KeepOnlyWhatNamesTheBug()
     {
         Assert.Equal("took # ms at <>", ErrorGrouper.NormalizeMessage("  took 1250 ms at <C:\\x\\1> "));
+        Assert.Equal("Save failed for # in #", ErrorGrouper.NormalizeMessage("Save failed for 9b1deb4d-3b7d-4bad-9bdd-2b0d7b3dcb6d in 3"));
         Assert.Equal("System.TimeoutException", ErrorGrouper.ExtractExceptionType("Failed: see log: System.TimeoutException: late"));
         Assert.Equal("Plant.WrapperException", ErrorGrouper.ExtractExceptionType("Plant.WrapperException: outer\n ---> System.IO.IOException: inner"));
         Assert.Equal("TimeoutException", ErrorGrouper.ExtractExceptionType("TimeoutException"));
