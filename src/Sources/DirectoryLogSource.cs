@@ -83,9 +83,15 @@ public sealed class DirectoryLogSource : ILogSource, IDisposable
 
     public IReadOnlyList<LogEntry> ReadAll()
     {
-        // Re-enumerates first so files created since the last refresh are included. Passing true
-        // flushes any partial trailing line as an entry.
+        // Re-enumerates first so files created since the last refresh are included. The tailers
+        // start over, so every file is read from its start, not from the last ReadNew. Passing
+        // true flushes any partial trailing line as an entry.
         Refresh();
+        foreach (FileTailer tailer in _tailers.Values)
+        {
+            tailer.Dispose();
+        }
+        _tailers.Clear();
         return ReadNew(flushPending: true).Entries;
     }
 

@@ -91,6 +91,8 @@ public class ReadingTests
 
         all.AddRange(new[] { grown, truncated, rolled, opened }.SelectMany(Messages));
         Assert.Equal(new[] { "old", "e1", "e2", "e3", "e4", "e5", "e6" }, all);
+        // ReadAll after polling still gives every entry the files hold now.
+        Assert.Equal(new[] { "old", "e4", "e5", "e6" }, source.ReadAll().Select(e => e.Message));
     }
 
     [Fact]
