@@ -27,13 +27,13 @@ public sealed class DirectoryLogSource : ILogSource, IDisposable
     }
 
     public string DisplayName => "Live";
-    public string Location => _directory.Path_;
+    public string Location => _directory.FullPath;
     public bool IsLive => true;
     public IReadOnlyList<LogFileFamily> Families => _families;
     public IReadOnlyList<string> NonUtf8Files => _nonUtf8;
     public IReadOnlyList<string> ForeignFiles => Array.Empty<string>();
 
-    public LogDirectory Directory_ => _directory;
+    public LogDirectory Directory => _directory;
 
     public void Refresh()
     {

@@ -19,7 +19,8 @@ public sealed class LogDirectory
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "FenroNor", "PlantTools", "Log");
 
-    public string Path_ { get; }
+    /// <summary>The directory's full path, with junctions resolved.</summary>
+    public string FullPath { get; }
 
     public LogDirectory(string path)
     {
@@ -27,7 +28,7 @@ public sealed class LogDirectory
         {
             throw new ArgumentException("The path must not be empty.", nameof(path));
         }
-        Path_ = ResolveDirectory(path);
+        FullPath = ResolveDirectory(path);
     }
 
     /// <summary>
@@ -69,7 +70,7 @@ public sealed class LogDirectory
     public static bool SameDirectory(string a, string b) =>
         string.Equals(ResolveDirectory(a), ResolveDirectory(b), StringComparison.OrdinalIgnoreCase);
 
-    public bool Exists => Directory.Exists(Path_);
+    public bool Exists => Directory.Exists(FullPath);
 
     /// <summary>Enumerates the log files, grouped by tool. Files whose names do not parse as tool log names are skipped.</summary>
     public IReadOnlyList<LogFileFamily> EnumerateFamilies(bool readFirstTimestamps = true)
@@ -82,7 +83,7 @@ public sealed class LogDirectory
         List<LogFileRef> files = new();
         // The trailing wildcard also matches rotated names such as "X_Log.txt.1". Names that do
         // not parse are dropped below.
-        foreach (string path in Directory.EnumerateFiles(Path_, "*_Log.txt*", SearchOption.TopDirectoryOnly))
+        foreach (string path in Directory.EnumerateFiles(FullPath, "*_Log.txt*", SearchOption.TopDirectoryOnly))
         {
             if (LogFileNaming.TryParse(path, out ToolRef tool, out int rotation))
             {
@@ -197,7 +198,7 @@ public sealed class LogDirectory
         // file never becomes the live name again.
         for (int i = 1; i <= 25; i++)
         {
-            string candidate = Path.Combine(Path_, family + "." + i.ToString(CultureInfo.InvariantCulture));
+            string candidate = Path.Combine(FullPath, family + "." + i.ToString(CultureInfo.InvariantCulture));
             if (File.Exists(candidate) && FileIdentity.FromPath(candidate).SameFileAs(identity))
             {
                 return candidate;
