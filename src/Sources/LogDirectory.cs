@@ -194,9 +194,9 @@ public sealed class LogDirectory
             return null;
         }
         string family = LogFileNaming.GetFamilyKey(tool) + "_Log.txt";
-        // Only rotations 1 to 25 are searched. The live file is not a candidate, because a rotated
-        // file never becomes the live name again.
-        for (int i = 1; i <= 25; i++)
+        // Only rotations 1 to MaxRotationIndex are searched. The live file is not a candidate,
+        // because a rotated file never becomes the live name again.
+        for (int i = 1; i <= LogFileNaming.MaxRotationIndex; i++)
         {
             string candidate = Path.Combine(FullPath, family + "." + i.ToString(CultureInfo.InvariantCulture));
             if (File.Exists(candidate) && FileIdentity.FromPath(candidate).SameFileAs(identity))
