@@ -134,7 +134,7 @@ public static class RunGrouper
             ErrorCount = sessions.Sum(s => s.ErrorCount),
             WarnCount = sessions.Sum(s => s.WarnCount),
             IsHostGrouped = isHostGrouped,
-            IsActive = sessions.Any(s => s.FirstEntry?.File.IsActive ?? false)
+            IsActive = anyActive
         };
     }
 }
