@@ -6,11 +6,11 @@ namespace FenroNor.PlantToolsLogWatcher.Core.Sources;
 /// <summary>A live <c>%PROGRAMDATA%\FenroNor\PlantTools\Log</c> directory.</summary>
 public sealed class DirectoryLogSource : ILogSource, IDisposable
 {
+    private readonly LogDirectory _directory;
     /// <summary>
     /// Tailers outlive Refresh: keyed by full path, case-insensitively, so a file keeps its read
     /// position across re-enumeration.
     /// </summary>
-    private readonly LogDirectory _directory;
     private readonly Dictionary<string, FileTailer> _tailers = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Accumulates bare file names across reads and is never cleared, so a file is reported once
