@@ -87,11 +87,7 @@ public sealed class DirectoryLogSource : ILogSource, IDisposable
         // start over, so every file is read from its start, not from the last ReadNew. Passing
         // true flushes any partial trailing line as an entry.
         Refresh();
-        foreach (FileTailer tailer in _tailers.Values)
-        {
-            tailer.Dispose();
-        }
-        _tailers.Clear();
+        DropTailers();
         return ReadNew(flushPending: true).Entries;
     }
 
@@ -126,6 +122,12 @@ public sealed class DirectoryLogSource : ILogSource, IDisposable
         // Set before disposing the tailers, so a repeated Dispose returns early and later calls
         // throw.
         _disposed = true;
+        DropTailers();
+    }
+
+    /// <summary>Disposes and forgets every tailer, so the next read opens each file afresh.</summary>
+    private void DropTailers()
+    {
         foreach (FileTailer tailer in _tailers.Values)
         {
             tailer.Dispose();
